@@ -51,6 +51,7 @@ namespace PrimeSwitcher.Tests
             Assert.Equal(1025, expected.Length);
             Assert.Equal(Encoding.ASCII.GetBytes(expected), File.ReadAllBytes(grubenv));
             Assert.Contains("restart asked with -r -t 0", output);
+            Assert.False(File.Exists(Path.Combine(folder, "x:")));
         }
 
         [Fact]
