@@ -27,8 +27,7 @@ namespace PrimeSwitcher
 
             process.WaitForExit();
 
-            StreamReader reader = process.StandardOutput;
-            Result = reader.ReadToEnd();         
+            Result = process.StandardOutput.ReadToEnd();
 
             ExitCode = process.ExitCode;
             process.Close();
@@ -53,14 +52,10 @@ namespace PrimeSwitcher
 
             process.WaitForExit();
 
-            StreamReader reader;
-            
             try {
-                reader = process.StandardError;
-                Result = reader.ReadToEnd();
+                Result = process.StandardError.ReadToEnd();
             }catch(Exception) {
-                reader = process.StandardOutput;
-                Result = reader.ReadToEnd();
+                Result = process.StandardOutput.ReadToEnd();
             }
 
             ExitCode = process.ExitCode;
